@@ -1,0 +1,13 @@
+namespace DrataNor.Viewer
+{
+    public enum FieldType
+    {
+        Text,
+        Image,
+        BackgroundImage,
+        Header,
+        Video,
+        ComplexData,
+        CustomData
+    }
+}

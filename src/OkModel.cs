@@ -1,0 +1,7 @@
+namespace DrataNor.Viewer
+{
+    public class OkModel
+    {
+         public string Value { get;set;}
+    }
+}
