@@ -14,6 +14,8 @@ namespace DrataNor.Viewer
     {
         public static DateTime lastActive;
         public static string LicenceCode { get; set; }
+        public static string ApiHost = System.Environment.GetEnvironmentVariable("SIGNAGE_API_URL") ?? "https://api.signage.example/";
+        public static string AdminHost = System.Environment.GetEnvironmentVariable("SIGNAGE_ADMIN_URL") ?? "https://admin.signage.example/";
 
 
 
@@ -24,7 +26,7 @@ namespace DrataNor.Viewer
             {
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
-                    string APIServerURL = "https://api.signage.example/api/";
+                    string APIServerURL = ApiHost + "api/";
 
                     if (!string.IsNullOrEmpty(LicenceCode))
                     {
@@ -67,7 +69,7 @@ namespace DrataNor.Viewer
                 string path = appPath + filename;
                 using (var client = new WebClient())
                 {
-                    client.DownloadFile($"https://admin.signage.example/api/filehandler/get/?filename=" + filename, path);
+                    client.DownloadFile($"{AdminHost}api/filehandler/get/?filename=" + filename, path);
                 }
             }
             catch (Exception ex)
@@ -83,7 +85,7 @@ namespace DrataNor.Viewer
             {
                 using (var httpClient = new System.Net.Http.HttpClient())
                 {
-                    string APIServerURL = "https://api.signage.example/api/";
+                    string APIServerURL = ApiHost + "api/";
                     httpClient.BaseAddress = new Uri(APIServerURL);
 
                     var response = httpClient.GetAsync("screen/" + LicenceCode + "/campaigns").Result;
@@ -193,7 +195,7 @@ namespace DrataNor.Viewer
             try
             {
                 using (var client = new System.Net.WebClient())
-                using (client.OpenRead("https://api.signage.example/"))
+                using (client.OpenRead(ApiHost))
                 {
                     return true;
                 }

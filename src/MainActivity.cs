@@ -467,7 +467,7 @@ namespace DrataNor.Viewer
             {
                 using (var client = new System.Net.WebClient())
                 {
-                    client.DownloadFile($"https://admin.signage.example/api/filehandler/get/?filename=" + filename.Replace("video", "videoandroid"), filepath);
+                    client.DownloadFile($"{OnlineServices.AdminHost}api/filehandler/get/?filename=" + filename.Replace("video", "videoandroid"), filepath);
                 }
                 return System.IO.File.ReadAllBytes(filepath);
             }

@@ -1,0 +1,16 @@
+using System.IO;
+using Xunit;
+
+namespace DrataNor.Viewer.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartedAppShowsThePlayerPageItDownloadedFromTheAdminServer()
+        {
+            Assert.Equal(File.ReadAllText(Path.Combine(App.ServerData, "files", "android.html")), App.Get("/"));
+            Assert.True(File.Exists(Path.Combine(App.Cache, "android.html")));
+            Assert.Equal("Player", App.Web.Title);
+        }
+    }
+}
