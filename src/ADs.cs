@@ -111,7 +111,7 @@ namespace DrataNor.Viewer
                             }
                         }
 
-                        var ffff = appPath + "\\ads";
+                        var ffff = appPath + "/ads";
 
                         var appPath2 = appPath;
 
@@ -135,7 +135,7 @@ namespace DrataNor.Viewer
 
         public static void CleanUp()
         {
-            var ffff = appPath + "\\ads";
+            var ffff = appPath + "/ads";
 
             var appPath2 = appPath;
 
@@ -153,7 +153,7 @@ namespace DrataNor.Viewer
 
         public static List<DiaModel> ListAds()
         {
-            var ffff = appPath + "\\ads";
+            var ffff = appPath + "/ads";
             var appPath2 = appPath;
             var dir = new System.IO.DirectoryInfo(ffff);
             System.IO.FileInfo[] files = dir.GetFiles("*.json");
@@ -171,7 +171,7 @@ namespace DrataNor.Viewer
                     {
                         if (!string.IsNullOrEmpty(s))
                         {
-                            if (!System.IO.File.Exists(appPath2 + "\\" + s))
+                            if (!System.IO.File.Exists(appPath2 + "/" + s))
                             {
                                 allExists = false;
                             }
@@ -297,12 +297,12 @@ namespace DrataNor.Viewer
 
         public void SaveJson()
         {
-            if (!System.IO.Directory.Exists(OnlineServices.appPath + "\\ads"))
+            if (!System.IO.Directory.Exists(OnlineServices.appPath + "/ads"))
             {
-                System.IO.Directory.CreateDirectory(OnlineServices.appPath + "\\ads");
+                System.IO.Directory.CreateDirectory(OnlineServices.appPath + "/ads");
             }
 
-            string file = string.Format("{0}\\ads\\{1}.json", OnlineServices.appPath, this.Id);
+            string file = string.Format("{0}/ads/{1}.json", OnlineServices.appPath, this.Id);
             using (System.IO.StreamWriter writer = System.IO.File.CreateText(file))
             {
 

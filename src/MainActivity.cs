@@ -57,7 +57,7 @@ namespace DrataNor.Viewer
         Android.Widget.VideoView video;
         WebSettings myWebSetting;
         public static BatteryModel Battery;
-        public static DataModel SensorData;
+        public static DataModel SensorData = new DataModel();
         MediaPlayer mediaPlayer;
 
         protected void Notify(object State)
@@ -178,7 +178,7 @@ namespace DrataNor.Viewer
             myWebSetting.AllowFileAccess = true;
             myWeb.AddJavascriptInterface(new WebAppInterface(this), "Android");
             myWeb.SetWebViewClient(new nextWebClient());
-            myWeb.SetWebChromeClient(new WebChromeClient());
+            myWeb.SetWebChromeClient(new ChromeClient(this));
             myWeb.Enabled = true;
 
             RestartWifi(true);
@@ -192,7 +192,7 @@ namespace DrataNor.Viewer
 
             TimerState TS = new TimerState();
             TimerCallback TCB = new TimerCallback(this.Notify);
-            Timer T = new Timer(TCB, TS, 300, 300);
+            TS.Tmr = new Timer(TCB, TS, 300, 300);
 
             WS = new WebServer(WebAPP, "http://127.0.0.1:8000/");
             WS.Run();
@@ -336,10 +336,10 @@ namespace DrataNor.Viewer
 
             if (request.Url.AbsolutePath.Contains("/images/"))
             {
-                return OpenFile(@"temp" + request.RawUrl.Replace("/images", "").Replace("/", @"\"));
+                return OpenFile(request.RawUrl.Replace("/images", ""));
             }
             else
-                return OpenFile(@"html" + request.RawUrl.Replace("/", @"\"));
+                return OpenFile(@"html" + request.RawUrl);
         }
 
         private static byte[] Active()
@@ -437,7 +437,7 @@ namespace DrataNor.Viewer
         public static byte[] OpenFile(string filename)
         {
             string docs = (MainActivity.docs + @"/temp/");
-            return System.IO.File.ReadAllBytes(docs + @"\" + filename);
+            return System.IO.File.ReadAllBytes(docs + @"/" + filename);
         }
 
         private static string ResolveTempPath(string name)
