@@ -7,6 +7,7 @@ using System.Threading;
 using Android.Webkit;
 using Android.Widget;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,16 +20,14 @@ namespace DrataNor.Viewer.Tests
         public static readonly string Root = Directory.CreateTempSubdirectory("dratanor-").FullName;
         public static readonly string ServerData = Path.Combine(Root, "server");
         public static readonly string Cache = Path.Combine(Root, "home", "Documents", "temp");
-        public static readonly string Ads = Path.Combine(Root, "external", "temp", "ads");
+        public static readonly string Media = Path.Combine(Root, "external", "temp");
+        public static readonly string Ads = Path.Combine(Media, "ads");
         public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8000") };
         public static readonly MainActivity Activity;
 
         static App()
         {
-            var port = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            port.Start();
-            string server = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/";
-            port.Stop();
+            string server = $"http://127.0.0.1:{FreePort()}/";
             System.Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
             System.Environment.SetEnvironmentVariable("EXTERNAL_STORAGE", Path.Combine(Root, "external"));
             System.Environment.SetEnvironmentVariable("SIGNAGE_API_URL", server);
@@ -50,6 +49,15 @@ namespace DrataNor.Viewer.Tests
             return activity;
         }
 
+        public static int FreePort()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         public static WebView Web => Activity.FindViewById<WebView>(Resource.Id.webView1);
         public static VideoView Video => Activity.FindViewById<VideoView>(Resource.Id.videoView);
 
@@ -61,6 +69,15 @@ namespace DrataNor.Viewer.Tests
 
         public static void Screen(string code, params object[] campaigns) =>
             File.WriteAllText(Path.Combine(ServerData, "screens", code + ".json"), JsonConvert.SerializeObject(campaigns));
+
+        // A campaign showing one image, on from a week ago to a week ahead, all day, every day, unless told otherwise.
+        public static JObject Campaign(string id, string image, DateTime? end = null, string from = "00:00", string to = "23:59", DayOfWeek? off = null)
+        {
+            var schedule = JObject.FromObject(new { Start = DateTime.Today.AddDays(-7), End = end ?? DateTime.Today.AddDays(7), StartTime = from, EndTime = to });
+            foreach (var day in Enum.GetValues<DayOfWeek>())
+                schedule[day.ToString().Substring(0, 3)] = day != off;
+            return JObject.FromObject(new { Id = id, Fields = new[] { new { Type = FieldType.Image, Value = image } }, Schedules = new[] { schedule } });
+        }
 
         public static string Get(string path) => Http.GetStringAsync(path).Result;
 
