@@ -26,7 +26,7 @@ namespace SignageServer
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static HttpListener Start(int port, string dataFolder)
+        public static void Start(int port, string dataFolder)
         {
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -42,7 +42,6 @@ namespace SignageServer
                     ctx.Response.Close();
                 }
             }) { IsBackground = true }.Start();
-            return listener;
         }
 
         // The answer's body, or null for 404.

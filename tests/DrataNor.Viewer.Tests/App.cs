@@ -61,11 +61,8 @@ namespace DrataNor.Viewer.Tests
         public static WebView Web => Activity.FindViewById<WebView>(Resource.Id.webView1);
         public static VideoView Video => Activity.FindViewById<VideoView>(Resource.Id.videoView);
 
-        public static string ServerFile(string name, string text)
-        {
+        public static void ServerFile(string name, string text) =>
             File.WriteAllText(Path.Combine(ServerData, "files", name), text);
-            return text;
-        }
 
         public static void Screen(string code, params object[] campaigns) =>
             File.WriteAllText(Path.Combine(ServerData, "screens", code + ".json"), JsonConvert.SerializeObject(campaigns));
