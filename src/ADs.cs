@@ -140,6 +140,7 @@ namespace DrataNor.Viewer
             var appPath2 = appPath;
 
             var dir = new System.IO.DirectoryInfo(ffff);
+            dir.Create();
             System.IO.FileInfo[] files = dir.GetFiles("*.json");
             foreach (System.IO.FileInfo file in files)
             {
@@ -156,6 +157,7 @@ namespace DrataNor.Viewer
             var ffff = appPath + "/ads";
             var appPath2 = appPath;
             var dir = new System.IO.DirectoryInfo(ffff);
+            dir.Create();
             System.IO.FileInfo[] files = dir.GetFiles("*.json");
             List<DiaModel> checkedFiles = new List<DiaModel>();
 

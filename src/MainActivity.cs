@@ -72,7 +72,7 @@ namespace DrataNor.Viewer
                     executed = false;
                     RunOnUiThread(() =>
                     {
-                        if (myWeb.Title.IndexOf("#video") >= 0)
+                        if (myWeb.Title?.IndexOf("#video") >= 0)
                         {
                             if (myWeb.Title != videoUrl)
                             {
@@ -128,6 +128,7 @@ namespace DrataNor.Viewer
                     {
                         if( IsOnline() == false )
                         {
+                            networkCheck = DateTime.Now.AddSeconds(30);
                             RestartWifi(false);
                         }
                     }

@@ -39,7 +39,7 @@ namespace DrataNor.Viewer
             }
             catch (System.Exception ex)
             {
-
+                Console.WriteLine(ex.ToString());
             }
         }
         public WebServer(Func<HttpListenerRequest, byte[]> method, params string[] prefixes) :
@@ -61,7 +61,7 @@ namespace DrataNor.Viewer
                             try
                             {
                                 var content = _responderMethod(ctx.Request);
-                                ctx.Response.Headers.Add("Access-Control-Allow-Origin: *");
+                                ctx.Response.Headers.Add("Access-Control-Allow-Origin: " + ctx.Request.Url.GetLeftPart(UriPartial.Authority));
                                 ctx.Response.Headers.Add("Cache-Control: must-revalidate");
                                 ctx.Response.Headers.Add("Pragma: public");
                                 ctx.Response.Headers.Add("Expires: 0");
@@ -171,6 +171,9 @@ namespace DrataNor.Viewer
                             catch (System.Exception ex)
                             {
                                 var exception = ex.ToString();
+                                // nothing was sent yet, so the client can still be told that it failed
+                                if (ctx.Response.ContentLength64 == 0)
+                                    ctx.Response.StatusCode = 500;
                             }
                             finally
                             {

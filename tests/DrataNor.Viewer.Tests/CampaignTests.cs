@@ -40,6 +40,10 @@ namespace DrataNor.Viewer.Tests
         {
             const string first = "ffffffff-0000-0000-0000-000000000001", second = "00000000-0000-0000-0000-000000000002";
             var now = DateTime.Now;
+            if (Directory.Exists(App.Ads))
+                Directory.Delete(App.Ads, true);
+            Assert.Equal("[]", App.Get("/api/campaigns"));
+
             App.ServerFile("hall.png", "png");
             App.Screen("hall",
                 App.Campaign(first, "hall.png"),
@@ -71,6 +75,9 @@ namespace DrataNor.Viewer.Tests
 
             Assert.Equal(new[] { id + ".json" }, Directory.GetFiles(App.Ads).Select(Path.GetFileName));
             Assert.True(File.Exists(Path.Combine(App.Media, "desk.png")));
+            Directory.Delete(App.Ads, true);
+            OnlineServices.CleanUp();
+            Assert.True(File.Exists(Saved(id)));
 
             Assert.True(OnlineServices.CheckForInternetConnection());
             string api = OnlineServices.ApiHost;

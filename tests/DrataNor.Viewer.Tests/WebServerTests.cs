@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,15 +43,18 @@ namespace DrataNor.Viewer.Tests
 
             Assert.Equal(("image/png", "png"), Fetch("/images/logo.png"));
             Assert.Equal(("text/javascript", "run()"), Fetch("/site.js"));
+            Assert.Equal(HttpStatusCode.InternalServerError, App.Http.GetAsync("/images/absent.png").Result.StatusCode);
         }
 
         [Fact]
         public void DataAnswersThreeSensorsWithChartsWithinZeroToHundred()
         {
-            var sensors = JObject.Parse(App.Get("/data"))["Sensors"];
+            var response = App.Http.GetAsync("/data").Result;
+            var sensors = JObject.Parse(response.Content.ReadAsStringAsync().Result)["Sensors"];
 
             Assert.Equal(new[] { "temperature", "humidity", "co2" }, sensors.Select(s => (string)s["Id"]));
             Assert.All(sensors, s => Assert.InRange((int)s["Chart"], 0, 100));
+            Assert.Equal(new[] { "http://127.0.0.1:8000" }, response.Headers.GetValues("Access-Control-Allow-Origin"));
         }
     }
 }
