@@ -137,8 +137,6 @@ namespace Android.Content
         public const string WifiService = "wifi";
         public const string ConnectivityService = "connectivity";
 
-        public List<BroadcastReceiver> Receivers { get; } = new List<BroadcastReceiver>();
-
         public Java.Lang.Object GetSystemService(string name)
         {
             switch (name)
@@ -159,11 +157,8 @@ namespace Android.Content
             return new Java.IO.File(dir.FullName);
         }
 
-        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
-        {
-            Receivers.Add(receiver);
-            return null;
-        }
+        // No broadcasts are sent here: the device's network changes are not rebuilt.
+        public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => null;
     }
 
     public class Intent
