@@ -74,7 +74,6 @@ namespace DrataNor.Viewer
             }
             catch (Exception ex)
             {
-                var e = ex.ToString();
             }
 
         }
@@ -111,11 +110,7 @@ namespace DrataNor.Viewer
                             }
                         }
 
-                        var ffff = appPath + "/ads";
-
-                        var appPath2 = appPath;
-
-                        var dir = new System.IO.DirectoryInfo(ffff);
+                        var dir = new System.IO.DirectoryInfo(appPath + "/ads");
                         System.IO.FileInfo[] Files = dir.GetFiles("*.json");
                         foreach (System.IO.FileInfo file in Files)
                         {
@@ -135,11 +130,7 @@ namespace DrataNor.Viewer
 
         public static void CleanUp()
         {
-            var ffff = appPath + "/ads";
-
-            var appPath2 = appPath;
-
-            var dir = new System.IO.DirectoryInfo(ffff);
+            var dir = new System.IO.DirectoryInfo(appPath + "/ads");
             dir.Create();
             System.IO.FileInfo[] files = dir.GetFiles("*.json");
             foreach (System.IO.FileInfo file in files)
@@ -154,9 +145,7 @@ namespace DrataNor.Viewer
 
         public static List<DiaModel> ListAds()
         {
-            var ffff = appPath + "/ads";
-            var appPath2 = appPath;
-            var dir = new System.IO.DirectoryInfo(ffff);
+            var dir = new System.IO.DirectoryInfo(appPath + "/ads");
             dir.Create();
             System.IO.FileInfo[] files = dir.GetFiles("*.json");
             List<DiaModel> checkedFiles = new List<DiaModel>();
@@ -173,7 +162,7 @@ namespace DrataNor.Viewer
                     {
                         if (!string.IsNullOrEmpty(s))
                         {
-                            if (!System.IO.File.Exists(appPath2 + "/" + s))
+                            if (!System.IO.File.Exists(appPath + "/" + s))
                             {
                                 allExists = false;
                             }
@@ -224,11 +213,9 @@ namespace DrataNor.Viewer
         {
             using (System.IO.StreamReader reader = System.IO.File.OpenText(fullName))
             {
-                var xxx = new JsonSerializer();
+                var serializer = new JsonSerializer();
 
-                DiaModel result = (DiaModel)xxx.Deserialize(reader, typeof(DiaModel));
-
-                return result;
+                return (DiaModel)serializer.Deserialize(reader, typeof(DiaModel));
             }
         }
 
@@ -308,8 +295,8 @@ namespace DrataNor.Viewer
             using (System.IO.StreamWriter writer = System.IO.File.CreateText(file))
             {
 
-                JsonSerializer xx = new JsonSerializer();
-                xx.Serialize(writer, this);
+                JsonSerializer serializer = new JsonSerializer();
+                serializer.Serialize(writer, this);
             }
 
         }
