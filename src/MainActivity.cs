@@ -62,7 +62,7 @@ namespace DrataNor.Viewer
 
         protected void Notify(object State)
         {
-            TimerState TS = ((TimerState)State);
+            TimerState TS = (TimerState)State;
             TS.Counter++;
             try
             {
@@ -77,7 +77,7 @@ namespace DrataNor.Viewer
                             if (myWeb.Title != videoUrl)
                             {
                                 videoUrl = myWeb.Title;
-                                string file = docs + "/temp/" + (videoUrl).Replace("#video|./?filename=", "");
+                                string file = docs + "/temp/" + videoUrl.Replace("#video|./?filename=", "");
                                 if (File.Exists(file))
                                 {
                                     video.SetVideoPath(file);
@@ -137,7 +137,6 @@ namespace DrataNor.Viewer
             }
             catch (Exception ex)
             {
-                string exx = ex.ToString();
                 executed = true;
             }
         }
@@ -192,8 +191,7 @@ namespace DrataNor.Viewer
 
 
             TimerState TS = new TimerState();
-            TimerCallback TCB = new TimerCallback(this.Notify);
-            TS.Tmr = new Timer(TCB, TS, 300, 300);
+            TS.Tmr = new Timer(Notify, TS, 300, 300);
 
             WS = new WebServer(WebAPP, "http://127.0.0.1:8000/");
             WS.Run();
@@ -252,14 +250,10 @@ namespace DrataNor.Viewer
             _broadcastReceiver.ConnectionStatusChanged += _broadcastReceiver_ConnectionStatusChanged;
 
             Android.App.Application.Context.RegisterReceiver(_broadcastReceiver, new IntentFilter(ConnectivityManager.ConnectivityAction));
-
-
-            TimeSpan SpanRefr = new TimeSpan(0, 0, 1);
         }
 
         private void MyWeb_AnimationStart(object sender, global::Android.Views.Animations.Animation.AnimationStartEventArgs e)
         {
-            string dd = "dd";
         }
 
         public bool IsOnline()
@@ -291,8 +285,6 @@ namespace DrataNor.Viewer
 
         public static byte[] WebAPP(HttpListenerRequest request)
         {
-            string docs = (MainActivity.docs + @"/temp/");
-
             switch (request.Url.PathAndQuery)
             {
                 case "/":
@@ -317,7 +309,7 @@ namespace DrataNor.Viewer
                             return DeleteFile(fileName);
 
                         case "license":
-                            return SetLicense(request.QueryString["license"].ToString());
+                            return SetLicense(request.QueryString["license"]);
                     }
                 }
             }
@@ -365,7 +357,7 @@ namespace DrataNor.Viewer
 
             var rand = new System.Random();
             var value = Convert.ToDecimal(rand.Next(190, 260)) / 10;
-            decimal humidtyNum = rand.Next(30, 60);
+            decimal humidityNum = rand.Next(30, 60);
             decimal co2Num = rand.Next(411, 1233);
 
 
@@ -382,8 +374,8 @@ namespace DrataNor.Viewer
                 Id = "humidity",
                 Name = "Ilmankosteus",
                 Type = "humidity",
-                Value = humidtyNum + "",
-                Chart = Convert.ToInt16((humidtyNum < 30 ? 0 : humidtyNum > 60 ? 100 : (humidtyNum - 30) / 30 * 100)).ToString()
+                Value = humidityNum + "",
+                Chart = Convert.ToInt16((humidityNum < 30 ? 0 : humidityNum > 60 ? 100 : (humidityNum - 30) / 30 * 100)).ToString()
             });
             sensors.Add(new SensorModel
             {
@@ -423,22 +415,20 @@ namespace DrataNor.Viewer
 
         private static byte[] ListFiles()
         {
-            string docs = (MainActivity.docs + @"/temp/");
-
-            DirectoryInfo dir = new DirectoryInfo(docs);
+            DirectoryInfo dir = new DirectoryInfo(MainActivity.docs + @"/temp/");
             List<string> files = new List<string>();
             foreach (FileInfo fileInfo in dir.GetFiles())
             {
                 files.Add(fileInfo.Name);
             }
-            var test = JsonConvert.SerializeObject(files);
-            return Encoding.UTF8.GetBytes(test.ToString());
+            var json = JsonConvert.SerializeObject(files);
+            return Encoding.UTF8.GetBytes(json);
         }
 
         public static byte[] OpenFile(string filename)
         {
-            string docs = (MainActivity.docs + @"/temp/");
-            return System.IO.File.ReadAllBytes(docs + @"/" + filename);
+            string tempPath = MainActivity.docs + @"/temp/";
+            return System.IO.File.ReadAllBytes(tempPath + @"/" + filename);
         }
 
         private static string ResolveTempPath(string name)
@@ -486,7 +476,7 @@ namespace DrataNor.Viewer
         private static byte[] ToJson(object obj)
         {
             var results = JsonConvert.SerializeObject(obj);
-            return Encoding.UTF8.GetBytes(results.ToString());
+            return Encoding.UTF8.GetBytes(results);
         }
     }
 

@@ -69,7 +69,7 @@ namespace DrataNor.Viewer
                                 if (ctx.Request.QueryString["filename"] != null)
                                 {
                                     ctx.Response.Headers.Add("Content-Description: File Transfer");
-                                    string url = ctx.Request.QueryString["filename"].ToString().ToLower();
+                                    string url = ctx.Request.QueryString["filename"].ToLower();
                                     string[] splittedUrl = url.Split('.', StringSplitOptions.None);
                                     string fileType = splittedUrl[splittedUrl.Length - 1];
                                     switch (fileType)
@@ -107,7 +107,7 @@ namespace DrataNor.Viewer
                                 }
                                 else
                                 {
-                                    string url = ctx.Request.RawUrl.ToString().ToLower();
+                                    string url = ctx.Request.RawUrl.ToLower();
                                     string[] splittedUrl = url.Split('.', StringSplitOptions.None);
                                     string fileType = splittedUrl[splittedUrl.Length - 1];
                                     switch (ctx.Request.RawUrl)
@@ -170,7 +170,6 @@ namespace DrataNor.Viewer
                             }
                             catch (System.Exception ex)
                             {
-                                var exception = ex.ToString();
                                 // nothing was sent yet, so the client can still be told that it failed
                                 if (ctx.Response.ContentLength64 == 0)
                                     ctx.Response.StatusCode = 500;
@@ -184,7 +183,6 @@ namespace DrataNor.Viewer
                 }
                 catch (System.Exception ex)
                 {
-                    var exception = ex.ToString();
                 }
             });
         }
