@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Android.Webkit;
 using Android.Widget;
@@ -39,7 +38,6 @@ namespace DrataNor.Viewer.Tests
             Activity = Start();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         static MainActivity Start()
         {
             Directory.CreateDirectory(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal, System.Environment.SpecialFolderOption.DoNotVerify));
